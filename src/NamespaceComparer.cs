@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+
+/// <summary>
+/// Compares names by whether their namespaces match
+/// </summary>
+public class NamespaceComparer : IEqualityComparer<string>
+{
+	/// <summary>
+	/// True when the namespaces match
+	/// </summary>
+	public bool Equals(string x, string y)
+	{
+		// Arguments go to MatchesNamespace as y then x; keep this order when editing.
+		if (MessageSystem.MatchesNamespace(y, x))
+		{
+			return true;
+		}
+		return false;
+	}
+
+	/// <summary>
+	/// Hash code of the name
+	/// </summary>
+	public int GetHashCode(string obj)
+	{
+		// A null name throws here, since GetHashCode is called on it directly.
+		return obj.GetHashCode();
+	}
+}

@@ -1,0 +1,176 @@
+using System;
+using System.Collections.Generic;
+
+public class StatsRecorder
+{
+	/// <summary>
+	/// Ring of BucketCount per-frame tallies keyed by message type; head is the frame currently
+	/// being filled.
+	/// </summary>
+	public class BucketRing
+	{
+		private class BucketEntry
+		{
+			public int Count;
+			public int Total;
+			public int Max;
+		}
+
+		private Dictionary<string, BucketEntry>[] tally = new Dictionary<string, BucketEntry>[BucketCount];
+
+		private int head;
+
+		public void Reset()
+		{
+			lock (tally)
+			{
+				tally = new Dictionary<string, BucketEntry>[BucketCount];
+				head = 0;
+			}
+		}
+
+		public void EndFrame()
+		{
+			lock (tally)
+			{
+				// Advancing onto the oldest slot discards that frame's tally, so at most
+				// BucketCount frames are ever summed.
+				head = (head + 1) % BucketCount;
+				if (tally[head] != null)
+				{
+					// The emptied dictionary stays non-null, so this frame counts toward averages
+					// even if it receives no messages.
+					tally[head].Clear();
+				}
+			}
+		}
+
+		public void AddMessage(string type, int bytes)
+		{
+			lock (tally)
+			{
+				// A slot is allocated only when its first message arrives; slots never touched
+				// stay null and are left out of the frame count.
+				if (tally[head] == null)
+				{
+					tally[head] = new Dictionary<string, BucketEntry>();
+				}
+				if (!tally[head].ContainsKey(type))
+				{
+					tally[head][type] = new BucketEntry
+					{
+						Count = 1,
+						Total = bytes,
+						Max = bytes
+					};
+					return;
+				}
+				BucketEntry bucketEntry = tally[head][type];
+				bucketEntry.Count++;
+				bucketEntry.Total += bytes;
+				if (bytes > bucketEntry.Max)
+				{
+					bucketEntry.Max = bytes;
+				}
+			}
+		}
+
+		/// <summary>
+		/// Averages are taken over non-null slots. For example, 3 such frames holding 6 messages of
+		/// 600 bytes in total give Weight 200 and Cost 2. With no slots, the result is empty and
+		/// nothing is divided.
+		/// </summary>
+		public ItemRecord[] GetRunningEntries()
+		{
+			int num = 0;
+			Dictionary<string, BucketEntry> dictionary = new Dictionary<string, BucketEntry>();
+			lock (tally)
+			{
+				foreach (Dictionary<string, BucketEntry> dictionary2 in tally)
+				{
+					if (dictionary2 == null)
+					{
+						continue;
+					}
+					foreach (KeyValuePair<string, BucketEntry> item in dictionary2)
+					{
+						if (!dictionary.ContainsKey(item.Key))
+						{
+							// Copies the entry so merging never changes the stored per-frame
+							// tallies.
+							dictionary[item.Key] = new BucketEntry
+							{
+								Count = item.Value.Count,
+								Total = item.Value.Total,
+								Max = item.Value.Max
+							};
+							continue;
+						}
+						BucketEntry bucketEntry = dictionary[item.Key];
+						bucketEntry.Count += item.Value.Count;
+						bucketEntry.Total += item.Value.Total;
+						if (item.Value.Max > bucketEntry.Max)
+						{
+							bucketEntry.Max = item.Value.Max;
+						}
+					}
+					num++;
+				}
+			}
+			ItemRecord[] array = new ItemRecord[dictionary.Count];
+			Dictionary<string, BucketEntry>.Enumerator enumerator2 = dictionary.GetEnumerator();
+			int num2 = 0;
+			while (enumerator2.MoveNext())
+			{
+				if (enumerator2.Current.Key != null)
+				{
+					array[num2] = new ItemRecord();
+					array[num2].Label = enumerator2.Current.Key;
+					array[num2].Weight = (float)enumerator2.Current.Value.Total / (float)num;
+					array[num2].Cost = (float)enumerator2.Current.Value.Count / (float)num;
+					array[num2].Quantity = enumerator2.Current.Value.Max;
+					num2++;
+				}
+			}
+			return array;
+		}
+	}
+
+	public static readonly int BucketCount = 10000;
+
+	private BucketRing incomingStats = new BucketRing();
+
+	private BucketRing outgoingStats = new BucketRing();
+
+	public virtual void ResetStats()
+	{
+		incomingStats.Reset();
+		outgoingStats.Reset();
+	}
+
+	public virtual void EndFrame()
+	{
+		incomingStats.EndFrame();
+		outgoingStats.EndFrame();
+	}
+
+	public void AddIncomingMessage(string type, int bytes)
+	{
+		incomingStats.AddMessage(type, bytes);
+	}
+
+	public void AddOutgoiningMessage(string type, int bytes)
+	{
+		outgoingStats.AddMessage(type, bytes);
+	}
+
+	public virtual ItemBatch GetStatsEntry()
+	{
+		// Items holds incoming traffic and Extras holds outgoing traffic.
+		return new ItemBatch
+		{
+			Items = incomingStats.GetRunningEntries(),
+			Extras = outgoingStats.GetRunningEntries()
+		};
+	}
+}
