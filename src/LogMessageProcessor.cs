@@ -32,12 +32,12 @@ public class LogMessageProcessor : NetworkWorker
 
         for (int i = 0; i < packets.Count; i++)
         {
-            if (packets[i].DataEntries != null)
+            if (packets[i].Destinations != null)
             {
                 bool send = false;
                 // One empty entry is enough to mark the message for sending; the rest are not
                 // inspected.
-                foreach (String str in packets[i].DataEntries)
+                foreach (String str in packets[i].Destinations)
                 {
                     if (str == "")
                     {
@@ -47,12 +47,12 @@ public class LogMessageProcessor : NetworkWorker
                 }
                 if (send)
                 {
-                    Config.ProcessMessage("{\"megaid\":2,\"mission_name\":\"{0}\",\"mission_rating\":{1},\"mission_difficulty\":\"{2}\",\"pip_rating\":{3},\"agent_0\":\"{4}\",\"agent_1\":\"{5}\",\"agent_2\":\"{6}\",\"agent_3\":\"{7}\",\"agent_4\":\"{8}\",\"agent_5\":\"{9}\",\"score_0\":{10},\"score_1\":{11},\"score_2\":{12},\"score_3\":{13},\"score_4\":{14},\"score_5\":{15},\"script\":\"{16}\",\"replaydb\":\"{17}\",\"time\":{18},\"domain\":\"{19}\",\"leaderboardid\":{20},\"robotid\":\"{21}\",\"robotlaunched\":{22},\"robotregengroupid\":{23}}", packets[i].Source, true);
+                    Config.ProcessMessage("", packets[i].Payload, true);
                 }
             }
             else
             {
-                Config.ProcessMessage("Message named ", packets[i].Source, true);
+                Config.ProcessMessage("", packets[i].Payload, true);
             }
             // Counted whether or not anything was sent, so processed equals the number dequeued.
             ++processed;
@@ -62,15 +62,15 @@ public class LogMessageProcessor : NetworkWorker
 
     public override void QueueMessage(LogMessage p)
     {
-        // Messages without entries are always queued; with entries, only if one matches the prefix
-        // exactly.
+        // Messages without entries are always queued; with entries, only if one is the local
+        // session "".
         bool enqueue = true;
-        if (p.DataEntries != null)
+        if (p.Destinations != null)
         {
             enqueue = false;
-            foreach (String str in p.DataEntries)
+            foreach (String str in p.Destinations)
             {
-                if (str == "Message named ")
+                if (str == "")
                 {
                     enqueue = true;
                     break;

@@ -26,7 +26,7 @@ public partial class MessageClient : NetworkWorker {
 
   public static MessageClient InstantiateClient(MessageSystem messageSystem, string cockie, string masterNamespace, int msTimeout, bool defaultBind, int backlogSize, string[] suppressStrings) {
     if (DefaultEngine == NetworkBackend.Lidgren) {
-      return NetworkClientFactory.Instantiate(messageSystem, cockie, masterNamespace, msTimeout, defaultBind, backlogSize, suppressStrings);
+      return LidgrenMessageClient.Instantiate(messageSystem, cockie, masterNamespace, msTimeout, defaultBind, backlogSize, suppressStrings);
     } else {
       throw new ShardsException("Unsupported network engine");
     }
@@ -72,7 +72,7 @@ public partial class MessageClient : NetworkWorker {
       }
       return;
     }
-    MessageStatistics.AddIncomingMessage(messageType, messageData.Count);
+    Pump.AddIncomingMessage(messageType, messageData.Count);
     // Module-connect messages are consumed here and bypass the namespace filter below.
     if (messageType == ModuleConnectMessage.MessageTypeName) {
       ModuleConnectMessage remoteConnect = Config.DeserializeData<ModuleConnectMessage>(messageData);
@@ -82,7 +82,7 @@ public partial class MessageClient : NetworkWorker {
     // Only types matching the suppress list namespaces are forwarded. All others are dropped
     // silently after being counted.
     if (MessageSystem.MatchesNamespace(messageType, (IEnumerable<string>)SuppressStrings)) {
-      Config.ProcessMessage(moduleName, new MessagePayload() { MessageType = messageType, MessageData = messageData }, false);
+      Config.ProcessMessage(moduleName, new MessagePayload() { Name = messageType, Data = messageData }, false);
     }
   }
 
@@ -90,7 +90,7 @@ public partial class MessageClient : NetworkWorker {
     List<string> peers;
     module.Peers.CopyTo(out peers);
     ModuleConnectMessage connectMessage = new ModuleConnectMessage() { Identifier = moduleName, Items = peers };
-    SendMessage(clientGuid, new MessagePayload() { MessageType = ModuleConnectMessage.MessageTypeName, MessageData = Config.SerializeMessage(connectMessage) }, 0, DeliveryOptions.Default, true);
+    SendMessage(clientGuid, new MessagePayload() { Name = ModuleConnectMessage.MessageTypeName, Data = Config.SerializeMessage(connectMessage) }, 0, DeliveryOptions.Default, true);
   }
 
   protected void QueueModuleConnectionUpdate(MessageHandler update) {
@@ -105,23 +105,27 @@ public partial class MessageClient : NetworkWorker {
   }
 
   protected virtual void SendMessage(string clientGuid, MessagePayload message, int channel = 0, DeliveryOptions delivery = DeliveryOptions.Default, bool releaseBuffer = true) {
-    int typeLength = message.MessageType.Length;
+    int typeLength = message.Name.Length;
     // Type length plus one terminator byte plus payload, e.g. type "Ping" with 10 payload bytes
     // gives 4 + 1 + 10 = 15.
-    int totalSize = message.MessageData.Count + typeLength + 1;
+    int totalSize = message.Data.Count + typeLength + 1;
     byte[] buffer = Config.GetByteBufferForSize(totalSize);
     // Copies typeLength bytes, which assumes one byte per character. This holds for ASCII type
     // names.
-    Buffer.BlockCopy(Encoding.ASCII.GetBytes(message.MessageType), 0, buffer, 0, typeLength);
+    Buffer.BlockCopy(Encoding.ASCII.GetBytes(message.Name), 0, buffer, 0, typeLength);
     buffer[typeLength] = 0;
-    Buffer.BlockCopy(message.MessageData.Array, message.MessageData.Offset, buffer, typeLength + 1, message.MessageData.Count);
+    Buffer.BlockCopy(message.Data.Array, message.Data.Offset, buffer, typeLength + 1, message.Data.Count);
     // The payload is copied before its array goes back to the pool, so the release must stay after
     // the copy.
-    if (releaseBuffer && Config.ReleaseByteBufferToPool(message.MessageData.Array)) {
+    if (releaseBuffer && Config.ReleaseByteBufferToPool(message.Data.Array)) {
       message = null;
     }
     // The pooled buffer may be longer than needed, so totalSize bounds what is sent.
     SendMessage(clientGuid, buffer, totalSize, channel, delivery);
+  }
+
+  protected virtual void SendMessage(string clientGuid, byte[] data, int length, int channel = 0, DeliveryOptions delivery = DeliveryOptions.Default) {
+    throw new Exception("Abstract function");
   }
 
   public virtual string GetClientIPAddress(string clientGuid) {

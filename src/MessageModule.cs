@@ -68,11 +68,11 @@ public class MessageModule {
     public virtual int ProcessMessages() {
         MessageHandler packet = default;
         while (this.PacketQueue.TryDequeue(out packet)) {
-            if (packet.IsConnected) {
+            if (packet.IsAdd) {
 
-                this.OnModuleConnect(packet.PeerId, packet.ModuleId);
+                this.OnModuleConnect(packet.Source, packet.ModuleId);
             } else {
-                this.OnModuleDisconnect(packet.PeerId, packet.ModuleId);
+                this.OnModuleDisconnect(packet.Source, packet.ModuleId);
             }
 
         }
@@ -82,8 +82,8 @@ public class MessageModule {
         while (this.MessageQueue.TryDequeue(out message)) {
             // Messages with no registered handler are dequeued and dropped without counting, so
             // they are never retried.
-            if (this.HandlerMap.ContainsKey(message.Header.MessageName)) {
-                this.HandlerMap[message.Header.MessageName](message);
+            if (this.HandlerMap.ContainsKey(message.Payload.Name)) {
+                this.HandlerMap[message.Payload.Name](message);
                 processed++;
             }
         }

@@ -1,36 +1,33 @@
 using System;
 using System.Collections.Generic;
 
-namespace MessageCore
-{
     /// <summary>
     /// A named message together with its serialized payload.
     /// </summary>
-    public class CoreMessage
+    public class MessagePayload
     {
-        public string MessageName;
+        public string Name;
         public ArraySegment<byte> Data;
     }
 
-    public class IncomingMessage
+    public class InboundMessage
     {
-        public string SessionId;    //origin session
-        public CoreMessage Message;
+        public string Source;    //origin session
+        public MessagePayload Payload;
     }
 
-    public class OutgoingMessage
+    public class LogMessage
     {
         public string SourceLocalSessionId;
-        public List<string> SessionIds; //destination sessions
-        public CoreMessage Message;
-        public int Channel;
-        public MessageProcessingOptions Options;
+        public List<string> Destinations; //destination sessions
+        public MessagePayload Payload;
+        public int MessageType;
+        public DeliveryOptions Delivery;
     }
 
-    public class ModuleConnectionUpdate
+    public class MessageHandler
     {
-        public string SessionId { get; set; }
-        public string ModuleName { get; set; }
-        public bool IsConnect { get; set; }
+        public string Source { get; set; }
+        public string ModuleId { get; set; }
+        public bool IsAdd { get; set; }
     }
-}

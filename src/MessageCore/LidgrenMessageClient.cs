@@ -4,10 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using MessageCore;
 
-namespace MessageCore {
-
-	public class LidgrenMessageClient : RemoteMessageProcessor {
+	public class LidgrenMessageClient : MessageClient {
 		internal static readonly TimeSpan reconnectDelay = TimeSpan.FromSeconds(5);
 
 		private NetClient					lidgrenClient;
@@ -48,7 +47,7 @@ namespace MessageCore {
             return messageProcessor;
         }
 
-        public override ConnectionState CurConnectionState {
+        public override ConnectionState CurrentState {
 			get {
 				return connectionState;
 			}
@@ -93,19 +92,19 @@ namespace MessageCore {
 		}
 
 		protected override void HandleModuleConnectMessage(string _sessionId, ModuleConnectMessage _message) {
-			ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[LidgrenMessageClient] Remote module connected:  " + _message.ModuleName);
+			ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[LidgrenMessageClient] Remote module connected:  " + _message.Identifier);
 
 			remoteModules.Add(new RemoteModule(){
 				SessionId = _sessionId,
-				ModuleName = _message.ModuleName,
-				RegisteredNamespaces = _message.RegisteredNamespaces.ToList()
+				ModuleName = _message.Identifier,
+				RegisteredNamespaces = _message.Items.ToList()
 			});
 
-			QueueModuleConnectionUpdate(new ModuleConnectionUpdate()
+			QueueModuleConnectionUpdate(new MessageHandler()
 				{
-					SessionId = _sessionId,
-					ModuleName = _message.ModuleName,
-					IsConnect = true
+					Source = _sessionId,
+					ModuleId = _message.Identifier,
+					IsAdd = true
 				}
 			);
 		}
@@ -134,25 +133,25 @@ namespace MessageCore {
 				{
 					case NetIncomingMessageType.DebugMessage:
 						msgString = msg.ReadString();
-						ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[Network][Client:" + identifier + "] " + msgString);
+						ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[Network][Client:" + WorkerName + "] " + msgString);
 						break;
 					case NetIncomingMessageType.ErrorMessage:
 						msgString = msg.ReadString();
-						ShardEngineDebug.DebugLog(TraceEventType.Error, "[Network][Client:" + identifier + "] " + msgString);
+						ShardEngineDebug.DebugLog(TraceEventType.Error, "[Network][Client:" + WorkerName + "] " + msgString);
 						break;
 					case NetIncomingMessageType.WarningMessage:
 						msgString = msg.ReadString();
-						ShardEngineDebug.DebugLog(TraceEventType.Warning, "[Network][Client:" + identifier + "] " + msgString);
+						ShardEngineDebug.DebugLog(TraceEventType.Warning, "[Network][Client:" + WorkerName + "] " + msgString);
 						break;
 					case NetIncomingMessageType.VerboseDebugMessage:
 						msgString = msg.ReadString();
-						ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[Network][Client:" + identifier + "] " + msgString);
+						ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[Network][Client:" + WorkerName + "] " + msgString);
 						break;
 					case NetIncomingMessageType.StatusChanged:
 						byte status = msg.ReadByte();
 
 						msgString = msg.ReadString();
-						ShardEngineDebug.DebugLog(TraceEventType.Information, "[Network][Client:" + identifier + "] Status Changed: " + msgString);
+						ShardEngineDebug.DebugLog(TraceEventType.Information, "[Network][Client:" + WorkerName + "] Status Changed: " + msgString);
 
 						if (status == (byte)NetConnectionStatus.Connected)
 						{
@@ -182,15 +181,15 @@ namespace MessageCore {
 			}
 			else if(connectionState == ConnectionState.CONNECTED)
 			{
-				List<CoreMessage> toSendGlobal = new List<CoreMessage>();
-				OutgoingMessage message;
-				while (messageCap > 0 && tsOutgoingQueue.TryDequeue(out message))
+				List<MessagePayload> toSendGlobal = new List<MessagePayload>();
+				LogMessage message;
+				while (messageCap > 0 && MessageQueue.TryDequeue(out message))
 				{
 					//Gather messages with no sessions to send
 					//First check if the namespaces are satisfied.. then send via "standard" means
-					if (message.SessionIds == null || message.SessionIds[0] == "")
+					if (message.Destinations == null || message.Destinations[0] == "")
 					{
-						toSendGlobal.Add(message.Message);
+						toSendGlobal.Add(message.Payload);
 						messageCap--;
 					}
 				}
@@ -200,7 +199,7 @@ namespace MessageCore {
                     bool foundLocalModule = false;
                     for (int j = 0; j < remoteModules.Count; j++)
                     {
-                        if (remoteModules[j].RegisteredNamespaces.Contains(toSendGlobal[i].MessageName, nameComparer))
+                        if (remoteModules[j].RegisteredNamespaces.Contains(toSendGlobal[i].Name, nameComparer))
                         {
                             SendMessage(toSendGlobal[i], 0);
                             foundLocalModule = true;
@@ -209,7 +208,7 @@ namespace MessageCore {
 
                     if (foundLocalModule)
                     {
-                        messageSystem.ReleaseByteBufferToPool(toSendGlobal[i].Data.Array);
+                        Config.ReleaseByteBufferToPool(toSendGlobal[i].Data.Array);
                     }
                     messagesProcessed++;
                 }
@@ -220,7 +219,7 @@ namespace MessageCore {
 
 		#endregion
 
-		protected override void SendMessage(string _sessionId, byte[] _data, int _length, int _channel = 0, MessageProcessingOptions _options = MessageProcessingOptions.Default)
+		protected override void SendMessage(string _sessionId, byte[] _data, int _length, int _channel = 0, DeliveryOptions _options = DeliveryOptions.Default)
         {
             Encryptor.SimpleEncrypt(_data, key);
             Encryptor.SimpleSalt(_data);
@@ -235,7 +234,7 @@ namespace MessageCore {
                 conn.SendMessage(mbytes, NetDeliveryMethod.ReliableOrdered, 0);
             }
 
-            messageSystem.ReleaseByteBufferToPool(_data);
+            Config.ReleaseByteBufferToPool(_data);
         }
 
 		public override void DisconnectRemoteModule(string _sessionId, string _moduleName) {
@@ -261,7 +260,7 @@ namespace MessageCore {
 			connectionState = ConnectionState.CONNECTED;
 
 			//Notify the server of our connection
-			List<KeyValuePair<string, MessageModule>> modules = messageSystem.RegisteredModules;
+			List<KeyValuePair<string, MessageModule>> modules = Config.ModuleSnapshot;
 			for (int i = 0; i < modules.Count; i++)
 			{
 				SendModuleConnect("", modules[i].Key, modules[i].Value);
@@ -293,12 +292,11 @@ namespace MessageCore {
 		private void HandleModuleDisconnected(RemoteModule _module) {
 			ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[LidgrenMessageClient] Remote module disconnected:  " + _module.ModuleName);
 
-			QueueModuleConnectionUpdate(new ModuleConnectionUpdate()
+			QueueModuleConnectionUpdate(new MessageHandler()
 				{
-					ModuleName = _module.ModuleName,
-					IsConnect = false
+					ModuleId = _module.ModuleName,
+					IsAdd = false
 				}
 			);
 		}
 	}
-}
