@@ -25,7 +25,7 @@ namespace CoreUtil
             scopes.Push(name);
         }
 
-        public static string Current
+        internal static string Current
         {
             get { return scopes == null || scopes.Count == 0 ? null : scopes.Peek(); }
         }
@@ -56,7 +56,7 @@ namespace CoreUtil
             return this;
         }
 
-        public void Log(TraceEventType eventType, string message)
+        internal void Log(TraceEventType eventType, string message)
         {
             lock (source)
             {
