@@ -6,7 +6,7 @@ using System.IO;
 namespace CoreUtil.ShardPools
 {
     /// <summary>
-    /// Hands out arrays of exactly the pool's size bytes. Releasing an array the pool already holds does nothing.
+    /// Hands out arrays of exactly the pool's buffer size. Releasing an array the pool already holds does nothing.
     /// </summary>
     public class ByteBufferPool
     {
@@ -37,7 +37,7 @@ namespace CoreUtil.ShardPools
         {
             lock (free)
             {
-                if (buffer.Length == bufferSize && !free.Contains(buffer))
+                if (!free.Contains(buffer))
                 {
                     free.Add(buffer);
                 }
