@@ -19,11 +19,10 @@ public class NamespaceComparer : IEqualityComparer<string>
 	}
 
 	/// <summary>
-	/// Hash code of the name
+	/// The same for every name, since a namespace matches names whose full strings differ
 	/// </summary>
 	public int GetHashCode(string obj)
 	{
-		// A null name throws here, since GetHashCode is called on it directly.
-		return obj.GetHashCode();
+		return 0;
 	}
 }

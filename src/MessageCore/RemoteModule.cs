@@ -26,7 +26,7 @@ namespace MessageCore
 
         public int GetHashCode(string _messageName)
         {
-            return _messageName.GetHashCode();
+            return 0;
         }
     }
 }

@@ -189,6 +189,7 @@ public class LocalMessagingTests
         var comparer = new NamespaceComparer();
         Assert.Contains("Echo.Ping", new List<string> { "Echo" }, comparer);
         Assert.DoesNotContain("Echo", new List<string> { "Echo.Ping" }, comparer);
+        Assert.True(new HashSet<string>(new[] { "Echo" }, comparer).Contains("Echo.Ping"));
     }
 
     [Fact]
