@@ -313,17 +313,23 @@ public class MessageSystem
     public ArraySegment<byte> SerializeMessage(object body)
     {
         var ms = this.memoryStreamPool.AcquireStream();
-        ms.SetLength(0);
+        try
+        {
+            ms.SetLength(0);
 
-        Serializer.Serialize(ms, body);
-        var count = (int)ms.Length;
-        var messageBuffer = GetByteBufferForSize(count);
+            Serializer.Serialize(ms, body);
+            var count = (int)ms.Length;
+            var messageBuffer = GetByteBufferForSize(count);
 
-        // GetBuffer exposes the stream's internal array, which may be longer than Length, so only
-        // count bytes are copied.
-        Buffer.BlockCopy(ms.GetBuffer(), 0, messageBuffer, 0, count);
-        this.memoryStreamPool.ReleaseStream(ms);
-        return new ArraySegment<byte>(messageBuffer, 0, count);
+            // GetBuffer exposes the stream's internal array, which may be longer than Length, so only
+            // count bytes are copied.
+            Buffer.BlockCopy(ms.GetBuffer(), 0, messageBuffer, 0, count);
+            return new ArraySegment<byte>(messageBuffer, 0, count);
+        }
+        finally
+        {
+            this.memoryStreamPool.ReleaseStream(ms);
+        }
     }
 
     /// <summary>

@@ -57,7 +57,7 @@ public class NetworkWorker
             while (processed)
             {
                 int sliceTime = int.MaxValue;
-                if (TickRate > 0 && m_frameTimer != null && m_currentFrameTime > 0.0f)
+                if (TickRate > 0 && m_frameTimer != null)
                 {
                     // Decays the backlog by one unit per frame-length of elapsed time. With
                     // TickRate 50 (a 20 ms frame), a backlog of 30 and 200 ms elapsed, 10 is

@@ -24,7 +24,7 @@ public class StatsRecorder
 		{
 			lock (tally)
 			{
-				tally = new Dictionary<string, BucketEntry>[BucketCount];
+				Array.Clear(tally, 0, tally.Length);
 				head = 0;
 			}
 		}
@@ -36,11 +36,15 @@ public class StatsRecorder
 				// Advancing onto the oldest slot discards that frame's tally, so at most
 				// BucketCount frames are ever summed.
 				head = (head + 1) % BucketCount;
+				// The slot is emptied or allocated, so this frame counts toward averages even if
+				// it receives no messages.
 				if (tally[head] != null)
 				{
-					// The emptied dictionary stays non-null, so this frame counts toward averages
-					// even if it receives no messages.
 					tally[head].Clear();
+				}
+				else
+				{
+					tally[head] = new Dictionary<string, BucketEntry>();
 				}
 			}
 		}
@@ -49,8 +53,7 @@ public class StatsRecorder
 		{
 			lock (tally)
 			{
-				// A slot is allocated only when its first message arrives; slots never touched
-				// stay null and are left out of the frame count.
+				// Only the slot of the first frame since start or Reset can be null here.
 				if (tally[head] == null)
 				{
 					tally[head] = new Dictionary<string, BucketEntry>();
@@ -77,7 +80,7 @@ public class StatsRecorder
 
 		/// <summary>
 		/// Averages are taken over non-null slots. For example, 3 such frames holding 6 messages of
-		/// 600 bytes in total give Weight 200 and Cost 2. With no slots, the result is empty and
+		/// 600 bytes in total give Weight 100 and Cost 2. With no slots, the result is empty and
 		/// nothing is divided.
 		/// </summary>
 		public ItemRecord[] GetRunningEntries()
@@ -126,7 +129,7 @@ public class StatsRecorder
 				{
 					array[num2] = new ItemRecord();
 					array[num2].Label = enumerator2.Current.Key;
-					array[num2].Weight = (float)enumerator2.Current.Value.Total / (float)num;
+					array[num2].Weight = (float)enumerator2.Current.Value.Total / (float)enumerator2.Current.Value.Count;
 					array[num2].Cost = (float)enumerator2.Current.Value.Count / (float)num;
 					array[num2].Quantity = enumerator2.Current.Value.Max;
 					num2++;

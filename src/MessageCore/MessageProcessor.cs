@@ -47,7 +47,7 @@ namespace MessageCore {
 				while (shouldLoop) {
 					int messageCap = int.MaxValue;
 					if (messagePerSecondCap > 0) {
-						if (frameCounter != null && messageCapValue > 0) {
+						if (frameCounter != null) {
 							messageCapValue = Math.Max(0, messageCapValue - (frameCounter.ElapsedMilliseconds / messageDelayMS));
 							messageCap = messagePerSecondCap - (int)Math.Ceiling(messageCapValue);
 						}

@@ -97,7 +97,7 @@ namespace MessageCore
                     {
                         statEntries[entryIndex] = new MessageRunningStatsEntry();
                         statEntries[entryIndex].MessageName = entryEnumerator.Current.Key;
-                        statEntries[entryIndex].AverageSize = (float)entryEnumerator.Current.Value.totalMessageSize / (float)validFrameCount;
+                        statEntries[entryIndex].AverageSize = (float)entryEnumerator.Current.Value.totalMessageSize / (float)entryEnumerator.Current.Value.totalMessages;
                         statEntries[entryIndex].MessagesPerFrame = (float)entryEnumerator.Current.Value.totalMessages / (float)validFrameCount;
                         statEntries[entryIndex].MaxSize = entryEnumerator.Current.Value.maxSize;
                         entryIndex++;
@@ -118,6 +118,10 @@ namespace MessageCore
                     {
                         runningFrames[curFrameIndex].Clear();
                     }
+                    else
+                    {
+                        runningFrames[curFrameIndex] = new Dictionary<string, MessageStatsDataEntry>();
+                    }
                 }
             }
 
@@ -125,7 +129,7 @@ namespace MessageCore
             {
                 lock (runningFrames)
                 {
-                    runningFrames = new Dictionary<string, MessageStatsDataEntry>[MessageProcessorStats.c_TrackedFrameCount];
+                    System.Array.Clear(runningFrames, 0, runningFrames.Length);
                     curFrameIndex = 0;
                 }
             }

@@ -135,7 +135,7 @@ public class LocalMessagingTests
     }
 
     [Fact]
-    public void StatsAverageOverTheFramesThatSawTraffic()
+    public void StatsAverageSizesOverMessagesAndCountsOverFrames()
     {
         StatsRecorder pump = new NetworkWorker(new MessageSystem(), "stats", 0, null).ActivePump;
         pump.AddIncomingMessage("Chat.Say", 100);
@@ -147,9 +147,9 @@ public class LocalMessagingTests
 
         ItemBatch entry = pump.GetStatsEntry();
         ItemRecord incoming = Assert.Single(entry.Items);
-        Assert.Equal(("Chat.Say", 300f, 1.5f, 300), (incoming.Label, incoming.Weight, incoming.Cost, incoming.Quantity));
+        Assert.Equal(("Chat.Say", 200f, 1f, 300), (incoming.Label, incoming.Weight, incoming.Cost, incoming.Quantity));
         ItemRecord outgoing = Assert.Single(entry.Extras);
-        Assert.Equal((50f, 1f, 50), (outgoing.Weight, outgoing.Cost, outgoing.Quantity));
+        Assert.Equal((50f, 0.5f, 50), (outgoing.Weight, outgoing.Cost, outgoing.Quantity));
     }
 
     [Fact]
@@ -193,20 +193,19 @@ public class LocalMessagingTests
     }
 
     [Fact]
-    public void TickRateCapsMessagesPerFrameUntilTheBacklogDecays()
+    public void TickRateCapsMessagesPerFrameAfterTheFirst()
     {
         var system = new MessageSystem();
         var worker = new RecordingWorker(system, 10) { Backlog = 10 };
         system.AddMessageProcessor("capped", worker);
         // A 10-per-second cap spent at once leaves no budget, which returns at one message per 100 ms.
-        TestModule.PollUntil(() => { lock (worker.Slices) { return worker.Slices.Skip(1).Contains(int.MaxValue); } });
+        TestModule.PollUntil(() => { lock (worker.Slices) { return worker.Slices.Skip(1).Contains(10); } });
         system.Shutdown();
 
-        List<int> capped = worker.Slices.Skip(1).TakeWhile(s => s != int.MaxValue).ToList();
+        List<int> capped = worker.Slices.Skip(1).ToList();
         Assert.Equal(int.MaxValue, worker.Slices[0]);
         Assert.Equal(0, capped[0]);
         Assert.All(capped, s => Assert.InRange(s, 0, 10));
-        Assert.Equal(10, capped.Last());
     }
 
     [Fact]
