@@ -11,11 +11,11 @@ public partial class MessageClient : NetworkWorker {
   public static NetworkBackend DefaultEngine = NetworkBackend.Lidgren;
   public static readonly string[] DefaultNamespaces = new string[] { "" };
 
-  private string[] SuppressStrings;
+  private string[] AllowedNamespaces;
 
-  public MessageClient(MessageSystem messageSystem, string cockie, int msTimeout, string[] suppressList, string masterNamespace)
-    : base(messageSystem, cockie, msTimeout, masterNamespace) {
-    this.SuppressStrings = suppressList;
+  public MessageClient(MessageSystem messageSystem, string identifier, int messagePerSecondCap, string[] allowedNamespaces, string logScopeName)
+    : base(messageSystem, identifier, messagePerSecondCap, logScopeName) {
+    this.AllowedNamespaces = allowedNamespaces;
   }
 
   public virtual ConnectionState CurrentState {
@@ -24,9 +24,9 @@ public partial class MessageClient : NetworkWorker {
     }
   }
 
-  public static MessageClient InstantiateClient(MessageSystem messageSystem, string cockie, string masterNamespace, int msTimeout, bool defaultBind, int backlogSize, string[] suppressStrings) {
+  public static MessageClient InstantiateClient(MessageSystem messageSystem, string identifier, string hostName, int port, bool autoReconnect, int messagePerSecondCap, string[] allowedNamespaces) {
     if (DefaultEngine == NetworkBackend.Lidgren) {
-      return LidgrenMessageClient.Instantiate(messageSystem, cockie, masterNamespace, msTimeout, defaultBind, backlogSize, suppressStrings);
+      return LidgrenMessageClient.Instantiate(messageSystem, identifier, hostName, port, autoReconnect, messagePerSecondCap, allowedNamespaces);
     } else {
       throw new ShardsException("Unsupported network engine");
     }
@@ -48,7 +48,7 @@ public partial class MessageClient : NetworkWorker {
     return new ArraySegment<byte>(data, index, data.Length - index);
   }
 
-  protected void ProcessRemoteMessage(string moduleName, byte[] data) {
+  protected void ProcessRemoteMessage(string sessionId, byte[] data) {
     string messageType;
     ArraySegment<byte> messageData;
     // Any parse failure is logged once to the security log and the packet is dropped, so a bad
@@ -57,7 +57,7 @@ public partial class MessageClient : NetworkWorker {
       messageData = ParseMessage(out messageType, ref data);
     }
     catch (Exception) {
-      using (var l = new DebugLogScope("security")) {
+      using (new DebugLogScope("security")) {
         var timestampEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         // Whole seconds since the Unix epoch, in UTC.
         var currentEpochDate = Convert.ToInt64((DateTime.UtcNow.ToUniversalTime() - timestampEpoch).TotalSeconds);
@@ -67,7 +67,7 @@ public partial class MessageClient : NetworkWorker {
         {
           hexStream.AppendFormat("{0:x2}", b);
         }
-        string message = String.Format("{{\"region\":\"{0}\",\"character\":\"{1}\",\"characterid\":{2},\"userid\":\"{3}\",\"ip\":\"{4}\",\"ts\":{5},\"type\":\"{6}\",\"message\":\"{7}\"}}", "N/A", "N/A", "N/A", "N/A", GetClientIPAddress(moduleName), currentEpochDate, "badpacket", "PacketData Of " + hexStream.ToString() + " received.. size " + data.Length);
+        string message = String.Format("{{\"region\":\"{0}\",\"character\":\"{1}\",\"characterid\":{2},\"userid\":\"{3}\",\"ip\":\"{4}\",\"ts\":{5},\"type\":\"{6}\",\"message\":\"{7}\"}}", "N/A", "N/A", "N/A", "N/A", GetClientIPAddress(sessionId), currentEpochDate, "badpacket", "PacketData Of " + hexStream.ToString() + " received.. size " + data.Length);
         ShardEngineDebug.DebugLog(TraceEventType.Information, message);
       }
       return;
@@ -76,13 +76,13 @@ public partial class MessageClient : NetworkWorker {
     // Module-connect messages are consumed here and bypass the namespace filter below.
     if (messageType == ModuleConnectMessage.MessageTypeName) {
       ModuleConnectMessage remoteConnect = Config.DeserializeData<ModuleConnectMessage>(messageData);
-      HandleModuleConnectMessage(moduleName, remoteConnect);
+      HandleModuleConnectMessage(sessionId, remoteConnect);
       return;
     }
-    // Only types matching the suppress list namespaces are forwarded. All others are dropped
+    // Only types matching the allowed namespaces are forwarded. All others are dropped
     // silently after being counted.
-    if (MessageSystem.MatchesNamespace(messageType, (IEnumerable<string>)SuppressStrings)) {
-      Config.ProcessMessage(moduleName, new MessagePayload() { Name = messageType, Data = messageData }, false);
+    if (MessageSystem.MatchesNamespace(messageType, AllowedNamespaces)) {
+      Config.ProcessMessage(sessionId, new MessagePayload() { Name = messageType, Data = messageData }, false);
     }
   }
 
