@@ -3,43 +3,43 @@ using System.Collections.Generic;
 
 public class LogMessageProcessor : NetworkWorker
 {
-    public static void Instantiate(MessageSystem _msgSys, String identifier, int maximum, String name)
+    public static void Instantiate(MessageSystem messageSystem, String identifier, int messagePerSecondCap, String logScopeName)
     {
-        _msgSys.AddMessageProcessor(identifier, new LogMessageProcessor(_msgSys, identifier, maximum, name));
+        messageSystem.AddMessageProcessor(identifier, new LogMessageProcessor(messageSystem, identifier, messagePerSecondCap, logScopeName));
     }
 
-    private LogMessageProcessor(MessageSystem _msgSys, String identifier, int maximum, String name) : base(_msgSys, identifier, maximum, name)
+    private LogMessageProcessor(MessageSystem messageSystem, String identifier, int messagePerSecondCap, String logScopeName) : base(messageSystem, identifier, messagePerSecondCap, logScopeName)
     {
         
     }
 
     /// <summary>
-    /// Drains at most commandsCount messages before handling any; the return value tells the caller
+    /// Drains at most messageCap messages before handling any; the return value tells the caller
     /// whether to keep running, false once the shared shutdown flag is set.
     /// </summary>
-    protected override bool ProcessMessages(int commandsCount, out int processed)
+    protected override bool ProcessMessages(int messageCap, out int processed)
     {
         processed = 0;
-        List<LogMessage> packets = new List<LogMessage>();
-        LogMessage p;
+        List<LogMessage> messages = new List<LogMessage>();
+        LogMessage message;
         // Checking the count first means no message is dequeued and lost when the budget is
         // already zero.
-        while (commandsCount > 0 && MessageQueue.TryDequeue(out p))
+        while (messageCap > 0 && MessageQueue.TryDequeue(out message))
         {
-            packets.Add(p);
-            --commandsCount;
+            messages.Add(message);
+            --messageCap;
         }
 
-        for (int i = 0; i < packets.Count; i++)
+        for (int i = 0; i < messages.Count; i++)
         {
-            if (packets[i].Destinations != null)
+            if (messages[i].Destinations != null)
             {
                 bool send = false;
                 // One empty entry is enough to mark the message for sending; the rest are not
                 // inspected.
-                foreach (String str in packets[i].Destinations)
+                foreach (String destination in messages[i].Destinations)
                 {
-                    if (str == "")
+                    if (destination == "")
                     {
                         send = true;
                         break;
@@ -47,12 +47,12 @@ public class LogMessageProcessor : NetworkWorker
                 }
                 if (send)
                 {
-                    Config.ProcessMessage("", packets[i].Payload, true);
+                    Config.ProcessMessage("", messages[i].Payload, true);
                 }
             }
             else
             {
-                Config.ProcessMessage("", packets[i].Payload, true);
+                Config.ProcessMessage("", messages[i].Payload, true);
             }
             // Counted whether or not anything was sent, so processed equals the number dequeued.
             ++processed;
@@ -60,17 +60,17 @@ public class LogMessageProcessor : NetworkWorker
         return (!ShutdownState.ShouldShutdown);
     }
 
-    public override void QueueMessage(LogMessage p)
+    public override void QueueMessage(LogMessage message)
     {
         // Messages without entries are always queued; with entries, only if one is the local
         // session "".
         bool enqueue = true;
-        if (p.Destinations != null)
+        if (message.Destinations != null)
         {
             enqueue = false;
-            foreach (String str in p.Destinations)
+            foreach (String destination in message.Destinations)
             {
-                if (str == "")
+                if (destination == "")
                 {
                     enqueue = true;
                     break;
@@ -79,7 +79,7 @@ public class LogMessageProcessor : NetworkWorker
         }
         if (enqueue)
         {
-            MessageQueue.Enqueue(p);
+            MessageQueue.Enqueue(message);
         }
     }
 }

@@ -6,9 +6,9 @@ using CoreUtil;
 /// This is a base class from which all message processors should derive.
 /// 
 /// Derived classes override:
-/// protected virtual bool ProcessMessages(int sliceTime, out int messagesProcessed);
+/// protected virtual bool ProcessMessages(int messageCap, out int messagesProcessed);
 /// 
-/// This method should consume queued messages in a time-sliced manner, staying within the sliceTime parameter.
+/// This method should consume queued messages in a time-sliced manner, staying within the messageCap parameter.
 /// messagesProcessed should contain an aggregate of how many messages were processed during this call.
 /// Returning true asks for another call; returning false ends the processing loop, after which OnShutdown() runs
 /// and ShutdownState.ShutdownComplete becomes true.
@@ -24,7 +24,7 @@ public class NetworkWorker
     protected int TickRate;
     protected StatsRecorder Pump;
     private float m_frameTimeMs;
-    private float m_currentFrameTime;
+    private float m_messageBacklog;
     private Stopwatch m_frameTimer;
 
     // Thread
@@ -56,33 +56,33 @@ public class NetworkWorker
             bool processed = true;
             while (processed)
             {
-                int sliceTime = int.MaxValue;
+                int messageCap = int.MaxValue;
                 if (TickRate > 0 && m_frameTimer != null)
                 {
                     // Decays the backlog by one unit per frame-length of elapsed time. With
                     // TickRate 50 (a 20 ms frame), a backlog of 30 and 200 ms elapsed, 10 is
                     // removed, leaving 20.
-                    m_currentFrameTime = Math.Max(0f, m_currentFrameTime - 
+                    m_messageBacklog = Math.Max(0f, m_messageBacklog - 
                         (m_frameTimer.ElapsedMilliseconds / m_frameTimeMs));
                     // The remaining budget is TickRate minus the rounded-up backlog, so the
                     // example above gives 30. On the first pass, or when TickRate is not positive,
-                    // sliceTime stays int.MaxValue and is uncapped.
-                    sliceTime = TickRate - ((int)Math.Ceiling(m_currentFrameTime));
+                    // messageCap stays int.MaxValue and is uncapped.
+                    messageCap = TickRate - ((int)Math.Ceiling(m_messageBacklog));
                 }
 
                 int messagesProcessed;
-                processed = ProcessMessages(sliceTime, out messagesProcessed);
+                processed = ProcessMessages(messageCap, out messagesProcessed);
 
                 if (TickRate > 0)
                 {
-                    m_currentFrameTime += messagesProcessed;
+                    m_messageBacklog += messagesProcessed;
                     // Restarted after each call, so the next decay measures only the time since
                     // this call.
                     m_frameTimer = Stopwatch.StartNew();
 
                     // An exact match means the whole budget was used, so the queue may be
                     // outpacing the cap.
-                    if (sliceTime == messagesProcessed)
+                    if (messageCap == messagesProcessed)
                         ShardEngineDebug.DebugLog(TraceEventType.Warning, "[MessageProcessor][" + WorkerName +
                             "] Message cap exceeded. Increase cap limit or investigate cause.");
                 }
@@ -110,8 +110,8 @@ public class NetworkWorker
     /// Main method body for processing messages in the queue.
     /// Derived classes override this.
     /// </summary>
-    /// <param name="sliceTime">Number of milliseconds to allow in this logic run.</param>
+    /// <param name="messageCap">Number of messages to allow in this logic run.</param>
     /// <param name="messagesProcessed">Number of messages processed in this slice.</param>
     /// <returns>True if more time is needed to complete this task.</returns>
-    protected virtual bool ProcessMessages(int sliceTime, out int messagesProcessed) { messagesProcessed = 0; return false; }
+    protected virtual bool ProcessMessages(int messageCap, out int messagesProcessed) { messagesProcessed = 0; return false; }
 }
