@@ -26,7 +26,7 @@ public class MessageSystem
     ThreadSafeDictionary<string, NetworkWorker> MessageProccessors = new ThreadSafeDictionary<string, NetworkWorker>();
     ThreadSafeDictionary<string, MessageModule> RegisteredMessageModules = new ThreadSafeDictionary<string, MessageModule>();
 
-    string MessageLogLocation = "Message.log";
+    string MessageLogFileName = "Message.log";
     bool GlobalDebugLog;
     string LogIdentifier;
     readonly object debugLogLock = new object();
@@ -72,7 +72,7 @@ public class MessageSystem
     {
         // The log file name is prefixed with traceName, so several systems can share one log
         // directory. For example, traceName "server" gives "server.Message.log".
-        var messageLog = traceName + "." + MessageLogLocation;
+        var messageLog = traceName + "." + MessageLogFileName;
 
         return new TraceModule("messagelog." + traceName)
             .AddDebugLogFileListener(ShardsExtensionMethods.CombinePaths(new string[] { logLocation, messageLog }), traceLevel);
@@ -363,21 +363,21 @@ public class MessageSystem
 
     #region Serialize and Send Message Functions
 
-    public void SerializeAndSendMessage(string messageName, object messageBody, int messageType = 0, DeliveryOptions networkBackbone = DeliveryOptions.Default)
+    public void SerializeAndSendMessage(string messageName, object messageBody, int messageType = 0, DeliveryOptions delivery = DeliveryOptions.Default)
     {
-        SerializeAndSendMessage("", messageName, messageBody, messageType, networkBackbone);
+        SerializeAndSendMessage("", messageName, messageBody, messageType, delivery);
     }
 
-    public void SerializeAndSendMessage(string destination, string messageName, object messageBody, int messageType = 0, DeliveryOptions networkBackbone = DeliveryOptions.Default)
+    public void SerializeAndSendMessage(string destination, string messageName, object messageBody, int messageType = 0, DeliveryOptions delivery = DeliveryOptions.Default)
     {
-        SerializeAndSendMessage(new List<string>(1) { destination }, messageName, messageBody, messageType, networkBackbone);
+        SerializeAndSendMessage(new List<string>(1) { destination }, messageName, messageBody, messageType, delivery);
     }
 
     /// <summary>
     /// A null list means broadcast to all targets. An empty list sends nothing and does not
     /// serialize at all, so no buffer is taken from a pool.
     /// </summary>
-    public void SerializeAndSendMessage(List<string> destinationIdList, string messageName, object messageBody, int messageType = 0, DeliveryOptions networkBackbone = DeliveryOptions.Default)
+    public void SerializeAndSendMessage(List<string> destinationIdList, string messageName, object messageBody, int messageType = 0, DeliveryOptions delivery = DeliveryOptions.Default)
     {
         if (destinationIdList == null || destinationIdList.Count > 0)
         {
@@ -390,7 +390,7 @@ public class MessageSystem
                     Data = SerializeMessage(messageBody)
                 },
                 MessageType = messageType,
-                Delivery = networkBackbone
+                Delivery = delivery
             });
         }
     }
@@ -399,7 +399,7 @@ public class MessageSystem
 
     #region Serialize and Broadcast Message Functions
 
-    public void SerializeAndBroadcastMessage(string messageName, object messageBody, int messageType = 0, DeliveryOptions networkBackbone = DeliveryOptions.Default)
+    public void SerializeAndBroadcastMessage(string messageName, object messageBody, int messageType = 0, DeliveryOptions delivery = DeliveryOptions.Default)
     {
         SendMessage(new LogMessage
         {
@@ -410,7 +410,7 @@ public class MessageSystem
                 Data = SerializeMessage(messageBody)
             },
             MessageType = messageType,
-            Delivery = networkBackbone
+            Delivery = delivery
         });
     }
 
@@ -473,7 +473,7 @@ public class MessageSystem
     /// MultipleResponseHandlersException after earlier modules have already been queued. Returns
     /// false when no module owns the topic.
     /// </summary>
-    public bool ProcessMessage(string IPAddress, MessagePayload networkMessage, bool forceDelivery = false)
+    public bool ProcessMessage(string sessionId, MessagePayload networkMessage, bool forceDelivery = false)
     {
         if (GlobalDebugLog)
         {
@@ -492,7 +492,7 @@ public class MessageSystem
         {
             foreach (var m in RegisteredMessageModules)
             {
-                if (QueueIfMatchesNamespace(IPAddress, networkMessage, m.Value, forceDelivery))
+                if (QueueIfMatchesNamespace(sessionId, networkMessage, m.Value, forceDelivery))
                 {
                     if (queued)
                         throw new MultipleResponseHandlersException("Message named " + networkMessage.Name + " has more than one response handler");
@@ -571,12 +571,11 @@ public class MessageSystem
             CoreUtil.ShardEngineDebug.DebugLog(TraceEventType.Verbose, "[MessageSystem::Shutdown] Shutting down message system");
         }
 
-        var messages = MessageProccessors;
-        messages.ForEach(p => p.Value.ShutdownState.ShouldShutdown = true);
+        MessageProccessors.ForEach(p => p.Value.ShutdownState.ShouldShutdown = true);
 
         // Busy-waits with no timeout. A worker that never sets ShutdownComplete blocks this call
         // forever.
-        while (messages.Any(p => !p.Value.ShutdownState.ShutdownComplete))
+        while (MessageProccessors.Any(p => !p.Value.ShutdownState.ShutdownComplete))
         {
             Thread.Sleep(1);
         }
