@@ -85,23 +85,23 @@ public class StatsRecorder
 		/// </summary>
 		public ItemRecord[] GetRunningEntries()
 		{
-			int num = 0;
-			Dictionary<string, BucketEntry> dictionary = new Dictionary<string, BucketEntry>();
+			int frameCount = 0;
+			Dictionary<string, BucketEntry> combined = new Dictionary<string, BucketEntry>();
 			lock (tally)
 			{
-				foreach (Dictionary<string, BucketEntry> dictionary2 in tally)
+				foreach (Dictionary<string, BucketEntry> frame in tally)
 				{
-					if (dictionary2 == null)
+					if (frame == null)
 					{
 						continue;
 					}
-					foreach (KeyValuePair<string, BucketEntry> item in dictionary2)
+					foreach (KeyValuePair<string, BucketEntry> item in frame)
 					{
-						if (!dictionary.ContainsKey(item.Key))
+						if (!combined.ContainsKey(item.Key))
 						{
 							// Copies the entry so merging never changes the stored per-frame
 							// tallies.
-							dictionary[item.Key] = new BucketEntry
+							combined[item.Key] = new BucketEntry
 							{
 								Count = item.Value.Count,
 								Total = item.Value.Total,
@@ -109,7 +109,7 @@ public class StatsRecorder
 							};
 							continue;
 						}
-						BucketEntry bucketEntry = dictionary[item.Key];
+						BucketEntry bucketEntry = combined[item.Key];
 						bucketEntry.Count += item.Value.Count;
 						bucketEntry.Total += item.Value.Total;
 						if (item.Value.Max > bucketEntry.Max)
@@ -117,25 +117,25 @@ public class StatsRecorder
 							bucketEntry.Max = item.Value.Max;
 						}
 					}
-					num++;
+					frameCount++;
 				}
 			}
-			ItemRecord[] array = new ItemRecord[dictionary.Count];
-			Dictionary<string, BucketEntry>.Enumerator enumerator2 = dictionary.GetEnumerator();
-			int num2 = 0;
-			while (enumerator2.MoveNext())
+			ItemRecord[] entries = new ItemRecord[combined.Count];
+			Dictionary<string, BucketEntry>.Enumerator enumerator = combined.GetEnumerator();
+			int index = 0;
+			while (enumerator.MoveNext())
 			{
-				if (enumerator2.Current.Key != null)
+				if (enumerator.Current.Key != null)
 				{
-					array[num2] = new ItemRecord();
-					array[num2].Label = enumerator2.Current.Key;
-					array[num2].Weight = (float)enumerator2.Current.Value.Total / (float)enumerator2.Current.Value.Count;
-					array[num2].Cost = (float)enumerator2.Current.Value.Count / (float)num;
-					array[num2].Quantity = enumerator2.Current.Value.Max;
-					num2++;
+					entries[index] = new ItemRecord();
+					entries[index].Label = enumerator.Current.Key;
+					entries[index].Weight = (float)enumerator.Current.Value.Total / (float)enumerator.Current.Value.Count;
+					entries[index].Cost = (float)enumerator.Current.Value.Count / (float)frameCount;
+					entries[index].Quantity = enumerator.Current.Value.Max;
+					index++;
 				}
 			}
-			return array;
+			return entries;
 		}
 	}
 

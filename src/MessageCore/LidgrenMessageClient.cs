@@ -122,8 +122,6 @@ using MessageCore;
 		{
 			messagesProcessed = 0;
 
-			messagesProcessed = 0;
-
 			NetIncomingMessage msg;
 			string msgString;
 
@@ -196,17 +194,17 @@ using MessageCore;
 
                 for (int i = 0; i < toSendGlobal.Count; i++)
                 {
-                    bool foundLocalModule = false;
+                    bool foundRemoteModule = false;
                     for (int j = 0; j < remoteModules.Count; j++)
                     {
                         if (remoteModules[j].RegisteredNamespaces.Contains(toSendGlobal[i].Name, nameComparer))
                         {
                             SendMessage(toSendGlobal[i], 0);
-                            foundLocalModule = true;
+                            foundRemoteModule = true;
                         }
                     }
 
-                    if (foundLocalModule)
+                    if (foundRemoteModule)
                     {
                         Config.ReleaseByteBufferToPool(toSendGlobal[i].Data.Array);
                     }
